@@ -13,8 +13,8 @@ namespace up2date
 {
 	public partial class MainForm : Form
 	{
-		private const string REQUEST_URI = "https://updates.example/x/fub_latest_version.php";
-		private const string ROOT_URI = "https://updates.example/latest_version/";
+		private static readonly string REQUEST_URI = System.Configuration.ConfigurationManager.AppSettings["RequestUri"] ?? "https://updates.example/x/fub_latest_version.php";
+		private static readonly string ROOT_URI = System.Configuration.ConfigurationManager.AppSettings["RootUri"] ?? "https://updates.example/latest_version/";
 
 		public struct COPYDATASTRUCT
 		{
@@ -269,7 +269,7 @@ namespace up2date
 				}
 				catch (Exception ex)
 				{
-					if (System.Windows.Forms.DialogResult.OK != MessageBox.Show(this, "最後に取得した更新情報ファイルの読み込みに失敗しました。\r\n無視して続行しますか？\r\n\r\n" + ex.Message, "rss.xmlの読み込みエラー", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2))
+					if (System.Windows.Forms.DialogResult.Yes != MessageBox.Show(this, "最後に取得した更新情報ファイルの読み込みに失敗しました。\r\n無視して続行しますか？\r\n\r\n" + ex.Message, "rss.xmlの読み込みエラー", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2))
 					{
 						this.pnl1.Visible = true;
 						this.pnl2.Visible = false;
@@ -833,9 +833,9 @@ namespace up2date
 					_webReq.Proxy = new WebProxy(proxy);
 				}
 
-				IAsyncResult result = _webReq.BeginGetResponse(new AsyncCallback(ResponseCallback2), _webReq);
-
-				result.AsyncWaitHandle.WaitOne();
+				// The response is handled in ResponseCallback2; waiting for it here would block the
+				// UI thread that the runtime may post its completion to.
+				_webReq.BeginGetResponse(new AsyncCallback(ResponseCallback2), _webReq);
 
 				return true;
 			}
@@ -954,7 +954,7 @@ namespace up2date
 			try
 			{
 				lblCaption.Text = "ZIPファイルの展開中…\r\n" + Path.GetFileName(zipPath);
-				string itemPath = Path.GetDirectoryName(zipPath).Replace(@"\up2date", "");
+				string itemPath = Path.GetDirectoryName(zipPath).Replace(Path.DirectorySeparatorChar + "up2date", "");
 				if (!Directory.Exists(itemPath))
 				{
 					Directory.CreateDirectory(itemPath);
