@@ -103,7 +103,7 @@ public static class Ui
 		MethodInfo method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
 			.First(m => m.Name == name && m.GetParameters().Length == args.Length);
 		try { return method.Invoke(target, args); }
-		catch (TargetInvocationException ex) { throw ex.InnerException; }
+		catch (TargetInvocationException ex) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
 	}
 
 	/// <summary>Runs xdotool against the test's X display.</summary>

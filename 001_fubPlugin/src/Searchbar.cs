@@ -296,6 +296,8 @@ namespace fubPlugin
       // Only LastWrite changes trigger a reload. Renames and deletions are not watched.
       this.fw.NotifyFilter = System.IO.NotifyFilters.LastWrite;
       this.fw.Changed += new FileSystemEventHandler(xmlfile_Changed);
+      // The reload rebuilds the menu and may show a message box, so it runs on the UI thread.
+      this.fw.SynchronizingObject = this;
       this.fw.EnableRaisingEvents = true;
     }
 
