@@ -50,6 +50,7 @@ public class GrepbarTests : PluginTest
 			Host.TabView.SelectedIndex = 0;
 			Grep("fox", 2);
 			Assert.Equal("1 件見つかりました", Label);
+			Host.TabView.SelectedIndex = 0;
 			Grep("fox", 3);
 			Assert.Equal("2 件見つかりました", Label);
 			Host.TabView.SelectedIndex = 2;
