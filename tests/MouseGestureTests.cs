@@ -78,6 +78,116 @@ public class MouseGestureTests : PluginTest
 		});
 	}
 
+	/// <summary>Draws a gesture with the right button on a control: moves of (dx, dy).</summary>
+	private static void Draw(Control control, params int[] moves)
+	{
+		Point center = control.PointToScreen(new Point(control.Width / 2 - 50, control.Height / 2 - 50));
+		Ui.Xdotool("mousemove " + center.X + " " + center.Y);
+		Ui.Xdotool("mousedown 3");
+		for (int i = 0; i < moves.Length; i += 2) Ui.Xdotool("mousemove_relative -- " + moves[i] + " " + moves[i + 1]);
+		Ui.Xdotool("mouseup 3");
+	}
+
+	private static void Pick(ContextMenu menu, string text)
+	{
+		menu.MenuItems.Cast<MenuItem>().First(i => i.Text == text).PerformClick();
+	}
+
+	/// <summary>Opens the settings dialog from the host's menu; act runs inside it.</summary>
+	private void Setting(Action<Form> act)
+	{
+		Ui.Failure = null;
+		Ui.When("CMouseGestureSettingForm", act);
+		Host.Menu.MenuItems[1].MenuItems.Cast<MenuItem>().First(i => i.Text == Plugin.PluginName).MenuItems[0].PerformClick();
+		if (Ui.Failure != null) throw new Exception("in the dialog", Ui.Failure);
+	}
+
+	/// <summary>In the settings dialog: New, draw the gesture, pick the command, add, close.</summary>
+	private static void AddGesture(Form settings, string command, params int[] moves)
+	{
+		Ui.When("CGestureForm", delegate(Form gesture)
+		{
+			Draw(Ui.Get<Label>(gesture, "lblGesture"), moves);
+			Pick(Ui.Get<ContextMenu>(gesture, "cmnCommand"), command);
+			Ui.Get<Button>(gesture, "btnOK").PerformClick();
+			Ui.Get<Button>(gesture, "btnCancel").PerformClick();
+		});
+		Ui.Get<Button>(settings, "btnAdd").PerformClick();
+	}
+
+	private static string[] Rows(Form settings)
+	{
+		return Ui.Get<ListView>(settings, "lvGestures").Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[1].Text).ToArray();
+	}
+
+	[Fact]
+	public void TheSettingsDialogSetsActionsAndGesturesAndOkWritesTheFile()
+	{
+		Start(Ui.Page("a.html", "<p>first</p>"));
+		Ui.Run(delegate
+		{
+			Setting(delegate(Form settings)
+			{
+				Ui.Set(settings, "m_ClickedButton", 0);
+				Pick(Ui.Get<ContextMenu>(settings, "cmnCommand"), "左のタブ");
+				Ui.Get<ComboBox>(settings, "cmbWheelWithRightButton").SelectedIndex = 2;
+				Ui.Get<ComboBox>(settings, "cmbWheelWithAltKey").SelectedIndex = 3;
+				TextBox distance = Ui.Get<TextBox>(settings, "txtMouseGestureSensitivity");
+				System.ComponentModel.CancelEventArgs check = new System.ComponentModel.CancelEventArgs();
+				distance.Text = "101";
+				Ui.Call(settings, "txtMouseGestureSensitivity_Validating", distance, check);
+				Assert.True(check.Cancel);
+				distance.Text = "40";
+				check.Cancel = false;
+				Ui.Call(settings, "txtMouseGestureSensitivity_Validating", distance, check);
+				Assert.False(check.Cancel);
+
+				AddGesture(settings, "戻る", 0, 60, 60, 0);
+				AddGesture(settings, "進む", 0, 60, 60, 0);
+				Assert.Contains("追加できませんでした: このジェスチャーは既に使用されています。", Ui.Messages);
+				AddGesture(settings, "再読み込み", 0, -60);
+				Assert.Equal(new[] { "↑ 再読み込み", "↓→ 戻る" }, Rows(settings));
+
+				ListView list = Ui.Get<ListView>(settings, "lvGestures");
+				list.Items[0].Selected = true;
+				Ui.When("CGestureForm", delegate(Form gesture)
+				{
+					Pick(Ui.Get<ContextMenu>(gesture, "cmnCommand"), "進む");
+					Ui.Get<Button>(gesture, "btnOK").PerformClick();
+				});
+				Ui.Get<Button>(settings, "btnUpdate").PerformClick();
+				Assert.Equal(new[] { "↑ 進む", "↓→ 戻る" }, Rows(settings));
+				Ui.Get<Button>(settings, "btnDelete").PerformClick();
+				Assert.Equal(new[] { "↓→ 戻る" }, Rows(settings));
+				Ui.Get<Button>(settings, "btnOK").PerformClick();
+			});
+			string file = File.ReadAllText(Config("MouseGesture.xml"));
+			Assert.Contains("<XButton1 Tag=\"LeftTab\" Text=\"左のタブ\"/>", file);
+			Assert.Contains("<MouseGestureSensitivity>40</MouseGestureSensitivity>", file);
+			Assert.Contains("<MouseGesture Command=\"26\" Text=\"戻る\" Tag=\"GoBack\" />", file);
+
+			// A second opening in the same run adds gestures as the first did.
+			Setting(delegate(Form settings)
+			{
+				Assert.Equal(new[] { "↓→ 戻る" }, Rows(settings));
+				Ui.Messages.Clear();
+				Ui.Get<ListView>(settings, "lvGestures").Items[0].Selected = true;
+				Ui.Get<Button>(settings, "btnDelete").PerformClick();
+				AddGesture(settings, "右のタブ", 0, 60, 60, 0);
+				Assert.Empty(Ui.Messages);
+				Assert.Equal(new[] { "↓→ 右のタブ" }, Rows(settings));
+				Ui.Get<Button>(settings, "btnOK").PerformClick();
+			});
+		});
+		Restart(Ui.Page("a.html", "<p>first</p>"));
+		Ui.Run(delegate
+		{
+			Point center = Host.ActiveTab.View.PointToScreen(new Point(200, 150));
+			Ui.Xdotool("mousemove " + center.X + " " + center.Y);
+			Assert.Equal(new[] { "ExecCommand RightTab" }, Logged(() => Draw(Host.ActiveTab.View, 0, 60, 60, 0)));
+		});
+	}
+
 	private void SideButton(int msg, int button)
 	{
 		Message m = Message.Create(Host.ActiveTab.View.Handle, msg, new IntPtr(button << 16), IntPtr.Zero);

@@ -98,12 +98,35 @@ public static class Ui
 
 	public static T Get<T>(object target, string name) { return (T)Get(target, name); }
 
+	public static void Set(object target, string name, object value)
+	{
+		target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+	}
+
 	public static object Call(object target, string name, params object[] args)
 	{
 		MethodInfo method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
 			.First(m => m.Name == name && m.GetParameters().Length == args.Length);
 		try { return method.Invoke(target, args); }
 		catch (TargetInvocationException ex) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
+	}
+
+	/// <summary>A failure inside a dialog's modal loop, seen by When.</summary>
+	public static Exception Failure;
+
+	/// <summary>Acts on the form of the type once it is shown, from inside its modal loop.</summary>
+	public static void When(string formType, Action<Form> act)
+	{
+		System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += delegate
+		{
+			Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == formType && f.Visible);
+			if (form == null) return;
+			timer.Dispose();
+			try { act(form); }
+			catch (Exception ex) { Failure = ex; form.Close(); }
+		};
+		timer.Start();
 	}
 
 	/// <summary>Runs xdotool against the test's X display.</summary>

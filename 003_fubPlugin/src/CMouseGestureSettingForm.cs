@@ -66,6 +66,8 @@ namespace fubPlugin
 				{
 					components.Dispose();
 				}
+				// The gesture dialog outlives this form, so its handler goes with the form.
+				CGestureForm.Instance.AddGesture -= new System.ComponentModel.CancelEventHandler(this.OnAddGesture);
 			}
 			base.Dispose( disposing );
 		}
@@ -554,8 +556,7 @@ namespace fubPlugin
             cmnCommand.MenuItems.Add(mi);
 
             CGestureForm.Instance.cmnCommand = cmnCommand;
-            // This subscribes again each time LoadMenu reaches here, so a second load adds a
-            // second OnAddGesture handler.
+            // Each settings form subscribes once; Dispose removes the handler again.
             CGestureForm.Instance.AddGesture += new System.ComponentModel.CancelEventHandler(this.OnAddGesture);
 
         }
