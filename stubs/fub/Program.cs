@@ -229,6 +229,7 @@ namespace fub
 			Tab tab = new Tab { ID = "tab" + (++tabCount) };
 			tab.View = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, HideSelection = false, BackColor = Color.White };
 			tab.View.Font = new Font(FontFamily.GenericSansSerif, fontSize);
+			tab.View.VisibleChanged += delegate { if (tab.View.Visible) Render(tab); };
 			ContextMenuStrip menu = new ContextMenuStrip();
 			menu.Items.Add("戻る", null, delegate { ExecCommand("GoBack"); });
 			menu.Items.Add("進む", null, delegate { ExecCommand("GoForward"); });
@@ -297,12 +298,16 @@ namespace fub
 		private void Render(Tab tab)
 		{
 			string text = tab.Document.Text;
-			tab.View.Text = text;
+			tab.View.Text = text.Replace("\r\n", "\n");
 			foreach (KeyValuePair<int[], string> highlight in tab.Document.Highlights())
 			{
 				tab.View.Select(ViewIndex(text, highlight.Key[0]), ViewIndex(text, highlight.Key[0] + highlight.Key[1]) - ViewIndex(text, highlight.Key[0]));
-				try { tab.View.SelectionBackColor = ColorTranslator.FromHtml(highlight.Value); }
+				Color color = Color.Yellow;
+				try { color = ColorTranslator.FromHtml(highlight.Value); }
 				catch (Exception) { }
+				// Mono's RichTextBox draws no back colour, so the text is also drawn in a darker tone of it.
+				tab.View.SelectionBackColor = color;
+				tab.View.SelectionColor = ControlPaint.Dark(color, 0.4f);
 			}
 			Select(tab, tab.SelectionStart, tab.SelectionEnd);
 		}
