@@ -94,7 +94,7 @@ namespace up2date
 			{
 				if (!vista)
 				{
-					System.Diagnostics.Process.Start(configPath + @"\fub.exe");
+					System.Diagnostics.Process.Start(Path.Combine(configPath, "fub.exe"));
 				}
 				this.Close();
 				return;

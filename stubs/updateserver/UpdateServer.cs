@@ -114,7 +114,7 @@ namespace updateserver
 
 		private static string Date(DateTime time)
 		{
-			return new DateTimeOffset(time.ToUniversalTime()).ToOffset(TimeSpan.FromHours(9)).ToString("yyyy-MM-dd'T'HH:mm:ss'+09:00'");
+			return new DateTimeOffset(time.ToUniversalTime()).ToOffset(TimeSpan.FromHours(9)).ToString("yyyy-MM-dd'T'HH:mm':00+09:00'");
 		}
 
 		/// <summary>The feed: an item per file of the folder, and the newest date on the channel.</summary>
