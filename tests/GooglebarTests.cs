@@ -89,11 +89,7 @@ public class GooglebarTests : PluginTest
 		Ui.Run(delegate
 		{
 			Get<Panel>("pnlKeyword").Width = 205;
-			Box.Text = "fox";
-			Drop(Box, "cmbKeyword_DragOver", "cmbKeyword_DragDrop", "dog", false);
-			Assert.Equal("dog", Box.Text);
-			Drop(Box, "cmbKeyword_DragOver", "cmbKeyword_DragDrop", "cat", true);
-			Assert.Equal("dog cat", Box.Text);
+			DropReplacesOrAppends(Box, "cmbKeyword_DragOver", "cmbKeyword_DragDrop");
 		});
 		Restart();
 		Ui.Run(() => Assert.Equal(205, Get<Panel>("pnlKeyword").Width));

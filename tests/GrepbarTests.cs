@@ -112,11 +112,7 @@ public class GrepbarTests : PluginTest
 		Ui.Run(delegate
 		{
 			Get<ComboBox>("cmbGrepType").SelectedIndex = 3;
-			Box.Text = "fox";
-			Drop(Box, "txtGrep_DragOver", "txtGrep_DragDrop", "dog", false);
-			Assert.Equal("dog", Box.Text);
-			Drop(Box, "txtGrep_DragOver", "txtGrep_DragDrop", "cat", true);
-			Assert.Equal("dog cat", Box.Text);
+			DropReplacesOrAppends(Box, "txtGrep_DragOver", "txtGrep_DragDrop");
 		});
 		Restart();
 		Ui.Run(delegate

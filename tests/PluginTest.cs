@@ -54,8 +54,18 @@ public abstract class PluginTest : IDisposable
 		return Ui.Log(Host, from).ToArray();
 	}
 
+	/// <summary>Drops text on the box without Ctrl, which replaces its text, then with Ctrl, which appends.</summary>
+	protected void DropReplacesOrAppends(Control box, string overHandler, string dropHandler)
+	{
+		box.Text = "fox";
+		Drop(box, overHandler, dropHandler, " dog ", false);
+		Xunit.Assert.Equal("dog", box.Text);
+		Drop(box, overHandler, dropHandler, "cat", true);
+		Xunit.Assert.Equal("dog cat", box.Text);
+	}
+
 	/// <summary>Drops text on a box, as a drag from another window does, with Ctrl held or not.</summary>
-	protected void Drop(Control box, string overHandler, string dropHandler, string text, bool ctrl)
+	private void Drop(Control box, string overHandler, string dropHandler, string text, bool ctrl)
 	{
 		if (ctrl) Ui.Xdotool("keydown ctrl");
 		try

@@ -189,11 +189,7 @@ public class SearchbarTests : PluginTest
 		Start();
 		Ui.Run(delegate
 		{
-			Box.Text = "fox";
-			Drop(Box, "cmbKeyword_DragOver", "cmbKeyword_DragDrop", " dog ", false);
-			Assert.Equal("dog", Box.Text);
-			Drop(Box, "cmbKeyword_DragOver", "cmbKeyword_DragDrop", "cat", true);
-			Assert.Equal("dog cat", Box.Text);
+			DropReplacesOrAppends(Box, "cmbKeyword_DragOver", "cmbKeyword_DragDrop");
 		});
 	}
 }
