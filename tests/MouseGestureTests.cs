@@ -206,8 +206,14 @@ public class MouseGestureTests : PluginTest
 			Assert.Equal(new[] { "ExecCommand LeftTab" }, Logged(delegate { SideButton(0x020B, 1); SideButton(0x020C, 1); }));
 			Assert.Equal(new[] { "ExecCommand RightTab" }, Logged(delegate { SideButton(0x020B, 2); SideButton(0x020C, 2); }));
 			Assert.Equal(new[] { "ExecCommand RightTab" }, Logged(delegate { Ui.Xdotool("mousedown 3"); Ui.Xdotool("click 5"); Ui.Xdotool("mouseup 3"); }));
-			Assert.Equal(new[] { "Zoom out" }, Logged(delegate { Ui.Xdotool("keydown alt"); Ui.Xdotool("click 4"); Ui.Xdotool("keyup alt"); }));
 			Assert.Empty(Logged(() => Ui.Xdotool("click 4")));
 		});
+	}
+
+	[Fact]
+	public void AltAndTheWheelOverThePageZoomWithoutAClickFirst()
+	{
+		StartWithSettings();
+		Ui.Run(() => Assert.Equal(new[] { "Zoom out" }, Logged(delegate { Ui.Xdotool("keydown alt"); Ui.Xdotool("click 4"); Ui.Xdotool("keyup alt"); })));
 	}
 }

@@ -225,6 +225,8 @@ namespace fub
 
 		public void OpenTab(string url)
 		{
+			url = TabAddress(url);
+			if (url == null) return;
 			AddLog("OpenTab " + url);
 			Tab tab = new Tab { ID = "tab" + (++tabCount) };
 			tab.View = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, HideSelection = false, BackColor = Color.White };
@@ -253,6 +255,8 @@ namespace fub
 				OpenTab(url);
 				return;
 			}
+			url = TabAddress(url);
+			if (url == null) return;
 			AddLog("Navigate " + url);
 			tab.Back.Add(tab.URL);
 			tab.Forward.Clear();
@@ -260,20 +264,33 @@ namespace fub
 			SyncActiveTab(false);
 		}
 
+		/// <summary>A tab's address: an absolute URL, or a local file's absolute path; null, logged, when the text is neither.</summary>
+		private string TabAddress(string url)
+		{
+			Uri uri;
+			if (Uri.TryCreate(url, UriKind.Absolute, out uri)) return url;
+			if (File.Exists(url)) return Path.GetFullPath(url);
+			AddLog("Not an address: " + url);
+			return null;
+		}
+
 		/// <summary>A local HTML file (a path or file:// URL) is read; any other address gets an empty page.</summary>
 		private void Load(Tab tab, string url)
 		{
 			tab.URL = url;
 			string path = url.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).LocalPath : url;
-			string html = "";
+			string html = "", folder = "";
 			try
 			{
-				if (Path.IsPathRooted(path) && File.Exists(path)) html = File.ReadAllText(path);
-				else if (File.Exists(path)) html = File.ReadAllText(Path.GetFullPath(path));
+				if (File.Exists(path))
+				{
+					html = File.ReadAllText(path);
+					folder = Path.GetDirectoryName(Path.GetFullPath(path));
+				}
 			}
 			catch (ArgumentException) { }
-			tab.Document = new HTMLDocument(html);
-			tab.Document.Changed += delegate { Render(tab); };
+			tab.Document = new HTMLDocument(html, folder);
+			foreach (HTMLDocument document in Documents(tab.Document)) document.Changed += delegate { Render(tab); };
 			tab.SelectionStart = tab.SelectionEnd = 0;
 			Uri uri;
 			tab.Page.Text = (html.Length != 0) ? Path.GetFileName(path) : (Uri.TryCreate(url, UriKind.Absolute, out uri) ? uri.Host : url);
@@ -294,20 +311,55 @@ namespace fub
 			}
 		}
 
-		/// <summary>Shows the page's text, its highlights and its selection.</summary>
+		/// <summary>The page's document, then each of its frames' documents, in document order.</summary>
+		private static List<HTMLDocument> Documents(HTMLDocument page)
+		{
+			List<HTMLDocument> documents = new List<HTMLDocument> { page };
+			foreach (HTMLDocument frame in page.Frames) documents.AddRange(Documents(frame));
+			return documents;
+		}
+
+		/// <summary>The tab's text: the page's own, then each frame's on a line of its own.</summary>
+		private static string TabText(Tab tab)
+		{
+			return string.Join("\r\n", Documents(tab.Document).ConvertAll(document => document.Text).ToArray());
+		}
+
+		/// <summary>Where the document's text starts in the tab's text; -1 when the document is not the tab's.</summary>
+		private static int TextOffset(Tab tab, HTMLDocument document)
+		{
+			int offset = 0;
+			foreach (HTMLDocument d in Documents(tab.Document))
+			{
+				if (d == document) return offset;
+				offset += d.Text.Length + 2;
+			}
+			return -1;
+		}
+
+		/// <summary>Shows the text of the page and its frames, their highlights and the selection.</summary>
 		private void Render(Tab tab)
 		{
-			string text = tab.Document.Text;
+			string text = TabText(tab);
 			tab.View.Text = text.Replace("\r\n", "\n");
-			foreach (KeyValuePair<int[], string> highlight in tab.Document.Highlights())
+			// Mono's RichTextBox keeps the old colours when the same text is set again.
+			tab.View.SelectAll();
+			tab.View.SelectionBackColor = tab.View.BackColor;
+			tab.View.SelectionColor = tab.View.ForeColor;
+			foreach (HTMLDocument document in Documents(tab.Document))
 			{
-				tab.View.Select(ViewIndex(text, highlight.Key[0]), ViewIndex(text, highlight.Key[0] + highlight.Key[1]) - ViewIndex(text, highlight.Key[0]));
-				Color color = Color.Yellow;
-				try { color = ColorTranslator.FromHtml(highlight.Value); }
-				catch (Exception) { }
-				// Mono's RichTextBox draws no back colour, so the text is also drawn in a darker tone of it.
-				tab.View.SelectionBackColor = color;
-				tab.View.SelectionColor = ControlPaint.Dark(color, 0.4f);
+				int offset = TextOffset(tab, document);
+				foreach (KeyValuePair<int[], string> highlight in document.Highlights())
+				{
+					int start = offset + highlight.Key[0];
+					tab.View.Select(ViewIndex(text, start), ViewIndex(text, start + highlight.Key[1]) - ViewIndex(text, start));
+					Color color = Color.Yellow;
+					try { color = ColorTranslator.FromHtml(highlight.Value); }
+					catch (Exception) { }
+					// Mono's RichTextBox draws no back colour, so the text is also drawn in a darker tone of it.
+					tab.View.SelectionBackColor = color;
+					tab.View.SelectionColor = ControlPaint.Dark(color, 0.4f);
+				}
 			}
 			Select(tab, tab.SelectionStart, tab.SelectionEnd);
 		}
@@ -324,7 +376,7 @@ namespace fub
 		{
 			tab.SelectionStart = start;
 			tab.SelectionEnd = end;
-			string text = tab.Document.Text;
+			string text = TabText(tab);
 			tab.View.Select(ViewIndex(text, start), ViewIndex(text, end) - ViewIndex(text, start));
 			if (start < end) tab.View.ScrollToCaret();
 		}
@@ -388,10 +440,11 @@ namespace fub
 			HTMLTxtRange textRange = range as HTMLTxtRange;
 			foreach (Tab tab in Tabs)
 			{
-				if (tab.Document == doc && textRange != null)
+				int offset = TextOffset(tab, doc as HTMLDocument);
+				if (0 <= offset && textRange != null)
 				{
 					AddLog("SelectRange " + tab.ID + " " + textRange.text);
-					Select(tab, textRange.Start, textRange.End);
+					Select(tab, offset + textRange.Start, offset + textRange.End);
 				}
 			}
 		}
@@ -411,7 +464,7 @@ namespace fub
 
 		private void FindNext(Tab tab, string word, bool forward)
 		{
-			string text = tab.Document.Text;
+			string text = TabText(tab);
 			int index = forward ? text.IndexOf(word, tab.SelectionEnd, StringComparison.OrdinalIgnoreCase)
 				: ((0 < tab.SelectionStart) ? text.LastIndexOf(word, tab.SelectionStart - 1, StringComparison.OrdinalIgnoreCase) : -1);
 			if (index < 0) index = forward ? text.IndexOf(word, StringComparison.OrdinalIgnoreCase) : text.LastIndexOf(word, StringComparison.OrdinalIgnoreCase);
@@ -435,7 +488,7 @@ namespace fub
 			Tab tab = ActiveTab;
 			foreach (Tab t in Tabs) if (t.ID == tabID) tab = t;
 			AddLog("ClearHighlight " + ((tab != null) ? tab.ID : ""));
-			if (tab != null) tab.Document.ClearHighlights("");
+			if (tab != null) foreach (HTMLDocument document in Documents(tab.Document)) document.ClearHighlights("");
 		}
 
 		/// <summary>Runs the browser commands of menu.default that the stand-in understands; every command is logged.</summary>
@@ -467,6 +520,9 @@ namespace fub
 				break;
 			case "CloseTab":
 				if (tab == null) break;
+				// Mono's TabControl keeps the removed page's index, so a neighbour is selected first.
+				int index = TabView.SelectedIndex;
+				if (1 < Tabs.Count) TabView.SelectedIndex = (index == Tabs.Count - 1) ? index - 1 : index + 1;
 				Tabs.Remove(tab);
 				TabView.TabPages.Remove(tab.Page);
 				SyncActiveTab(true);
@@ -514,7 +570,9 @@ namespace fub
 		/// <summary>Hands the page views' mouse messages to the mouse-hook plug-ins; drops one a plug-in takes.</summary>
 		public bool PreFilterMessage(ref Message m)
 		{
-			if (m.Msg < 0x0200 || 0x020D < m.Msg || !(Control.FromHandle(m.HWnd) is RichTextBox))
+			// While Alt is held Mono addresses the wheel to the form, so a wheel over the page view counts as the view's.
+			bool wheelOverPage = m.Msg == 0x020A && ActiveTab != null && ActiveTab.View.RectangleToScreen(ActiveTab.View.ClientRectangle).Contains(Cursor.Position);
+			if (m.Msg < 0x0200 || 0x020D < m.Msg || !(Control.FromHandle(m.HWnd) is RichTextBox || wheelOverPage))
 			{
 				return false;
 			}

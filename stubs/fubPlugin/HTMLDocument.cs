@@ -2,6 +2,7 @@
 // page's HTML that implements them: text, ranges that find and paste, elements by id, style sheets.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -88,8 +89,22 @@ namespace fubhtml
 		private readonly List<StyleSheet> sheets = new List<StyleSheet>();
 		private TextMap map;
 
+		/// <summary>The documents of the page's frames, in document order.</summary>
+		public readonly List<HTMLDocument> Frames = new List<HTMLDocument>();
+
 		/// <summary>Raised when the content changes.</summary>
 		public event EventHandler Changed;
+
+		/// <summary>A page read from the folder: each frame or iframe that names a local file is loaded as a document of its own.</summary>
+		public HTMLDocument(string html, string folder) : this(html)
+		{
+			foreach (Match frame in Regex.Matches(html, @"<i?frame\b[^>]*?\ssrc\s*=\s*['""]?([^'""\s>]+)", RegexOptions.IgnoreCase))
+			{
+				string src = HttpUtility.HtmlDecode(frame.Groups[1].Value);
+				string path = src.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ? new Uri(src).LocalPath : Path.Combine(folder, src);
+				if (File.Exists(path)) Frames.Add(new HTMLDocument(File.ReadAllText(path), Path.GetDirectoryName(path)));
+			}
+		}
 
 		public HTMLDocument(string html)
 		{

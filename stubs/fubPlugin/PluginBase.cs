@@ -141,8 +141,12 @@ namespace fubPlugin
 		public object GetTabDocument() { return GetTabDocument(GetActiveTabIndex()); }
 		public object GetTabDocument(int index) { return (Host != null) ? Host.GetTabDocument(index) : null; }
 
-		/// <summary>The document of a frame of doc; the stand-in's pages have no frames.</summary>
-		public object GetFrameDocument(object doc, int index) { return null; }
+		/// <summary>The document of frame index of doc; null past the last frame.</summary>
+		public object GetFrameDocument(object doc, int index)
+		{
+			fubhtml.HTMLDocument document = doc as fubhtml.HTMLDocument;
+			return (document != null && 0 <= index && index < document.Frames.Count) ? document.Frames[index] : null;
+		}
 
 		public void ClearSelection(int index) { if (Host != null) Host.ClearSelection(index); }
 		public void SelectRange(object doc, object range) { if (Host != null) Host.SelectRange(doc, range); }
