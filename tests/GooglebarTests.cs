@@ -94,4 +94,26 @@ public class GooglebarTests : PluginTest
 		Restart();
 		Ui.Run(() => Assert.Equal(205, Get<Panel>("pnlKeyword").Width));
 	}
+
+	[Fact]
+	public void AKeywordFromTheHistoryKeepsTheBoxAndItsButtons()
+	{
+		Start();
+		Ui.Run(delegate
+		{
+			Box.Text = "fig";
+			Enter();
+			Box.Text = "old";
+			Enter();
+			Box.SelectedIndex = 1;
+			Enter();
+			Assert.Equal("fig", Box.Text);
+			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+			ComboBox searchbar = Ui.Get<ComboBox>(Ui.Plugin(Host, "Searchbar"), "cmbKeyword");
+			searchbar.Text = "fig";
+			Ui.Call(Ui.Plugin(Host, "Searchbar"), "ProcessDialogKey", Keys.Return);
+			Assert.Equal("fig", Box.Text);
+			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+		});
+	}
 }

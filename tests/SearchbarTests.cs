@@ -173,14 +173,75 @@ public class SearchbarTests : PluginTest
 		});
 	}
 
+	private const string ThreeEngines = "<Search><Engine Caption='One'><Search>http://one.example/?q=</Search></Engine><Engine Caption='Two'/><Engine Caption='Three'/></Search>";
+
 	[Fact]
-	public void ASavedEngineIndexOutOfRangeFallsBackToTheFirstEngine()
+	public void AnEngineIndexPastTheLastEngineGoesBackToTheFirstEngine()
+	{
+		Start();
+		Ui.Run(delegate
+		{
+			ChooseFromMenu("このページへのリンク");
+			File.WriteAllText(Config("search.xml"), ThreeEngines);
+			Ui.Pump(() => Get<CommandBar>("cmdbarMenu").Items.Count == 5);
+			Assert.Equal("One", Item("btnWebSearch").Text);
+			Box.Text = "fox";
+			Assert.Contains("OpenTab http://one.example/?q=fox", Logged(() => Enter()));
+			Host.Close();
+		});
+		File.WriteAllText(Config("Searchbar.ini"), "[Setting]\nEngineIndex=4\n");
+		Restart();
+		Ui.Run(delegate
+		{
+			Assert.Equal("One", Item("btnWebSearch").Text);
+			Box.Text = "fox";
+			Assert.Contains("OpenTab http://one.example/?q=fox", Logged(() => Enter()));
+		});
+	}
+
+	[Fact]
+	public void ASearchXmlWithOneEngineOrThatCannotBeReadLoadsAndCloses()
 	{
 		Start();
 		Ui.Run(delegate { Host.Close(); });
-		File.WriteAllText(Config("Searchbar.ini"), "[Setting]\nEngineIndex=99\n");
+		File.WriteAllText(Config("search.xml"), "<Search><Engine Caption='One'><Search>http://one.example/?q=</Search></Engine></Search>");
 		Restart();
-		Ui.Run(() => Assert.Equal("Google", Item("btnWebSearch").Text));
+		Ui.Run(delegate
+		{
+			Assert.DoesNotContain(Ui.Log(Host), l => l.Contains("failed"));
+			Box.Text = "fox";
+			Assert.Contains("OpenTab http://one.example/?q=fox", Logged(() => Enter()));
+			Host.Close();
+		});
+		File.WriteAllText(Config("search.xml"), "<Search><Engine Caption='One'>");
+		Restart();
+		Ui.Run(delegate
+		{
+			Assert.Contains(Ui.Messages, m => m.Contains("Web検索定義ファイルの読み込みに失敗しました"));
+			Assert.DoesNotContain(Ui.Log(Host), l => l.Contains("failed"));
+			Host.Close();
+		});
+	}
+
+	[Fact]
+	public void AKeywordFromTheHistoryKeepsTheBoxAndItsButtons()
+	{
+		Start();
+		Ui.Run(delegate
+		{
+			Box.Text = "fig";
+			Enter();
+			Box.Text = "old";
+			Enter();
+			Box.SelectedIndex = 1;
+			Enter();
+			Assert.Equal("fig", Box.Text);
+			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+			Assert.True(Item("btnHighlight").Enabled);
+			Plugin.SetKeyword("fig");
+			Assert.Equal("fig", Box.Text);
+			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+		});
 	}
 
 	[Fact]

@@ -262,7 +262,7 @@ namespace fubPlugin
         // A saved index may be negative or past the end if the INI was edited or engines were
         // removed. Either case falls back to the first engine.
         if (engineIndex < 0              // エンジンIndexがマイナスになっていれば修正。
-          || cmdbarMenu.Items.Count <= engineIndex)  // エンジンが減っていたら先頭へ。
+          || searchDoc == null || searchDoc.DocumentElement.ChildNodes.Count <= engineIndex)  // エンジンが減っていたら先頭へ。
         {
           engineIndex = 0;
         }
@@ -316,6 +316,20 @@ namespace fubPlugin
     /// </summary>
     private void loadXML(string xmlfile, bool reload)
     {
+      // The DropDown handler is attached only on the first load. Each reload would otherwise
+      // add another subscription and open the menu once per subscription.
+      if (!reload)
+      {
+        btnWebSearch.DropDown += new System.EventHandler(btnWebSearch_DropDown);
+      }
+      // The option items are created once and reused across reloads, so their checked state
+      // survives an edit of search.xml. OnLoad and OnClosing use them whatever the file holds.
+      if (this.mnDirectSearch == null)
+      {
+        this.mnDirectSearch = new CommandBarItem("メニュー選択時に直接検索する(&D)", mnDirectSearch_Click);
+        this.mnHighlight    = new CommandBarItem("ハイライトボタンを表示(&H)", mnHighlight_Click);
+        this.mnKeyword      = new CommandBarItem("キーワードボタンを表示(&K)", mnKeyword_Click);
+      }
       this.cmdbarMenu.Items.Clear();
       searchDoc = new XmlDocument();
 
@@ -394,20 +408,6 @@ namespace fubPlugin
         {
           btnWebSearch.Style    = CommandBarItemStyle.DropDown;
           CommandBarItem setting = new CommandBarItem("オプション");
-          // The DropDown handler is attached only on the first load. Each reload would otherwise
-          // add another subscription and open the menu once per subscription.
-          if (!reload)
-          {
-            btnWebSearch.DropDown += new System.EventHandler(btnWebSearch_DropDown);
-          }
-          // The option items are created once and reused across reloads, so their checked state
-          // survives an edit of search.xml.
-          if (this.mnDirectSearch == null)
-          {
-            this.mnDirectSearch = new CommandBarItem("メニュー選択時に直接検索する(&D)", mnDirectSearch_Click);
-            this.mnHighlight    = new CommandBarItem("ハイライトボタンを表示(&H)", mnHighlight_Click);
-            this.mnKeyword      = new CommandBarItem("キーワードボタンを表示(&K)", mnKeyword_Click);
-          }
           // The separator and the options item always come last, after the engines. That is why
           // the engine-clearing loop in mnDirectSearch_Click stops at Count - 2.
           this.cmdbarMenu.Items.Add(new CommandBarItem(CommandBarItemStyle.Separator));
@@ -417,11 +417,13 @@ namespace fubPlugin
           setting.Items.Add(this.mnKeyword);
         }
         // This restores the check on the current engine after a reload. If the file shrank so that
-        // the index is out of range, nothing is checked.
-        if (this.cmdbarMenu.Items.Count > engineIndex)
+        // the index is past the last engine, the first engine is chosen.
+        if (engines.Count <= engineIndex)
         {
-          this.cmdbarMenu.Items[engineIndex].Checked = true;
+          engineIndex = 0;      // エンジンが減っていたら先頭へ。
+          btnWebSearch.Text = this.cmdbarMenu.Items[engineIndex].Text;
         }
+        this.cmdbarMenu.Items[engineIndex].Checked = true;
       }
     }
 
@@ -487,7 +489,6 @@ namespace fubPlugin
     /// <param name="keyword">キーワード。</param>
     public override void SetKeyword(string keyword)
     {
-      this.cmbKeyword.Text = keyword;
       // A keyword passed in from another module goes to the top of the history, replacing any
       // earlier copy.
       if (0 <= cmbKeyword.Items.IndexOf(keyword))
@@ -495,6 +496,9 @@ namespace fubPlugin
         // 重複項目は削除する。
         cmbKeyword.Items.Remove(keyword);
       }
+      // Mono's ComboBox empties the text when the selected item is removed, and setting the text
+      // of an item only selects it, with no TextChanged, so the text is set between the two.
+      this.cmbKeyword.Text = keyword;
       cmbKeyword.Items.Insert(0, keyword);
     }
     #endregion
@@ -520,6 +524,9 @@ namespace fubPlugin
           // 重複項目は削除する。
           cmbKeyword.Items.Remove(keyword);
         }
+        // Mono's ComboBox empties the text when the selected item is removed, and setting
+        // SelectedIndex raises no TextChanged, so the text is set before the history has it again.
+        cmbKeyword.Text = keyword;
         cmbKeyword.Items.Insert(0, keyword);
         cmbKeyword.SelectedIndex = 0;
       }

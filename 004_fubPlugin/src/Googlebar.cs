@@ -205,14 +205,15 @@ namespace fubPlugin
 		/// </summary>
 		public override void SetKeyword(string keyword)
 		{
-			cmbKeyword.Text = keyword;
-
 			// Moves the keyword to the top of the history without duplicating it. The match is
 			// exact, so entries differing in case or spaces are kept separately.
 			if(0 <= cmbKeyword.Items.IndexOf(keyword))
 			{
 				cmbKeyword.Items.Remove(keyword);
 			}
+			// Mono's ComboBox empties the text when the selected item is removed, and setting the text
+			// of an item only selects it, with no TextChanged, so the text is set between the two.
+			cmbKeyword.Text = keyword;
 			cmbKeyword.Items.Insert(0, keyword);
 		}
 
@@ -227,6 +228,9 @@ namespace fubPlugin
 				{
 					this.cmbKeyword.Items.Remove(keyword);
 				}
+				// Mono's ComboBox empties the text when the selected item is removed, and setting
+				// SelectedIndex raises no TextChanged, so the text is set before the history has it again.
+				this.cmbKeyword.Text = keyword;
 				this.cmbKeyword.Items.Insert(0, keyword);
 				this.cmbKeyword.SelectedIndex = 0;
 
