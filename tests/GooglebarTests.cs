@@ -101,19 +101,10 @@ public class GooglebarTests : PluginTest
 		Start();
 		Ui.Run(delegate
 		{
-			Box.Text = "fig";
-			Enter();
-			Box.Text = "old";
-			Enter();
-			Box.SelectedIndex = 1;
-			Enter();
-			Assert.Equal("fig", Box.Text);
-			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
-			ComboBox searchbar = Ui.Get<ComboBox>(Ui.Plugin(Host, "Searchbar"), "cmbKeyword");
-			searchbar.Text = "fig";
+			SearchAgainFromTheHistory(Box, Bar);
+			Ui.Get<ComboBox>(Ui.Plugin(Host, "Searchbar"), "cmbKeyword").Text = "fig";
 			Ui.Call(Ui.Plugin(Host, "Searchbar"), "ProcessDialogKey", Keys.Return);
-			Assert.Equal("fig", Box.Text);
-			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+			AssertKeyword(Box, Bar, "fig");
 		});
 	}
 }

@@ -80,6 +80,25 @@ public abstract class PluginTest : IDisposable
 		}
 	}
 
+	/// <summary>Searches "fig", then "old", then picks "fig" from the box's history and searches it again.</summary>
+	protected void SearchAgainFromTheHistory(ComboBox box, CommandBar bar)
+	{
+		box.Text = "fig";
+		Enter();
+		box.Text = "old";
+		Enter();
+		box.SelectedIndex = 1;
+		Enter();
+		AssertKeyword(box, bar, "fig");
+	}
+
+	/// <summary>The box shows the keyword and the bar has a button for each of its words, after the search and highlight buttons.</summary>
+	protected static void AssertKeyword(ComboBox box, CommandBar bar, string keyword)
+	{
+		Xunit.Assert.Equal(keyword, box.Text);
+		Xunit.Assert.Equal(keyword.Split(' '), bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+	}
+
 	/// <summary>Presses Enter in the plug-in with modifier keys, as the form hands it to ProcessDialogKey.</summary>
 	protected void Enter(Keys modifiers = Keys.None)
 	{

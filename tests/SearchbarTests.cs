@@ -229,18 +229,10 @@ public class SearchbarTests : PluginTest
 		Start();
 		Ui.Run(delegate
 		{
-			Box.Text = "fig";
-			Enter();
-			Box.Text = "old";
-			Enter();
-			Box.SelectedIndex = 1;
-			Enter();
-			Assert.Equal("fig", Box.Text);
-			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+			SearchAgainFromTheHistory(Box, Bar);
 			Assert.True(Item("btnHighlight").Enabled);
 			Plugin.SetKeyword("fig");
-			Assert.Equal("fig", Box.Text);
-			Assert.Equal(new[] { "fig" }, Bar.Items.Cast<CommandBarItem>().Skip(2).Select(i => i.Text));
+			AssertKeyword(Box, Bar, "fig");
 		});
 	}
 
