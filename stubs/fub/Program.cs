@@ -285,7 +285,7 @@ namespace fub
 				if (File.Exists(path))
 				{
 					html = File.ReadAllText(path);
-					folder = Path.GetDirectoryName(Path.GetFullPath(path));
+					folder = Path.GetDirectoryName(path);
 				}
 			}
 			catch (ArgumentException) { }
@@ -346,9 +346,9 @@ namespace fub
 			tab.View.SelectAll();
 			tab.View.SelectionBackColor = tab.View.BackColor;
 			tab.View.SelectionColor = tab.View.ForeColor;
+			int offset = 0;
 			foreach (HTMLDocument document in Documents(tab.Document))
 			{
-				int offset = TextOffset(tab, document);
 				foreach (KeyValuePair<int[], string> highlight in document.Highlights())
 				{
 					int start = offset + highlight.Key[0];
@@ -360,6 +360,7 @@ namespace fub
 					tab.View.SelectionBackColor = color;
 					tab.View.SelectionColor = ControlPaint.Dark(color, 0.4f);
 				}
+				offset += document.Text.Length + 2;
 			}
 			Select(tab, tab.SelectionStart, tab.SelectionEnd);
 		}
