@@ -17,6 +17,12 @@ public class Up2dateTests : IDisposable
 		Environment.CurrentDirectory = Folder;
 		Ui.Messages.Clear();
 		Ui.Answer = DialogResult.OK;
+		RemoveUpdates();
+	}
+
+	/// <summary>Removes what an update left in the program folder, which the other tests' host loads from.</summary>
+	private static void RemoveUpdates()
+	{
 		foreach (string file in new[] { "readme.txt", "Plugins/Sample.txt", "Plugins/Extra.txt", "Plugins/fubPlugin.dll", "fub.exe.so" })
 		{
 			File.Delete(Path.Combine(Folder, file));
@@ -27,6 +33,7 @@ public class Up2dateTests : IDisposable
 	public void Dispose()
 	{
 		if (server != null) server.Stop();
+		RemoveUpdates();
 	}
 
 	/// <summary>Serves a folder holding the files given as path, content pairs.</summary>
