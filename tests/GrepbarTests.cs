@@ -106,6 +106,30 @@ public class GrepbarTests : PluginTest
 	}
 
 	[Fact]
+	public void GrepSearchesTheFramesAndSelectsAHitInItsFrame()
+	{
+		string left = Ui.Page("left.html", "<p>An apple and an apple.</p>");
+		Ui.Page("right.html", "<p>One apple</p>");
+		string frameset = Path.Combine(Path.GetDirectoryName(left), "frames.html");
+		File.WriteAllText(frameset, "<html><frameset cols='50%,50%'><frame src='left.html'><frame src=\"right.html\"></frameset></html>");
+		Start(frameset);
+		Ui.Run(delegate
+		{
+			Grep("apple", 0);
+			Assert.Equal("3 件見つかりました", Label);
+			Assert.All(List.Items.Cast<ListViewItem>(), i => Assert.Equal("tab1", i.SubItems[2].Text));
+			Assert.Equal(new[] { "SelectRange tab1 apple" }, Logged(() => List.Items[1].Selected = true));
+			RichTextBox view = Host.ActiveTab.View;
+			Assert.Equal("apple", view.SelectedText);
+			Assert.Equal(view.Text.IndexOf("apple", view.Text.IndexOf("apple") + 1), view.SelectionStart);
+			Assert.Contains("One apple", view.Text);
+			Ui.ClickItem(Get<CommandBar>("tbGrep"), Item("btnClear"));
+			view.Select(view.Text.LastIndexOf("apple"), 5);
+			Assert.Equal(view.ForeColor.ToArgb(), view.SelectionColor.ToArgb());
+		});
+	}
+
+	[Fact]
 	public void TheRangeAndTheWordsAreKeptAndDroppedTextReplacesOrAppends()
 	{
 		StartWithPages();
