@@ -205,7 +205,7 @@ public class MouseGestureTests : PluginTest
 			// Mono's X11 driver sends no messages for side buttons, so they are handed to the host's filter.
 			Assert.Equal(new[] { "ExecCommand LeftTab" }, Logged(delegate { SideButton(0x020B, 1); SideButton(0x020C, 1); }));
 			Assert.Equal(new[] { "ExecCommand RightTab" }, Logged(delegate { SideButton(0x020B, 2); SideButton(0x020C, 2); }));
-			Assert.Equal(new[] { "ExecCommand RightTab" }, Logged(delegate { Ui.Xdotool("mousedown 3"); Ui.Xdotool("click 5"); Ui.Xdotool("mouseup 3"); }));
+			Assert.Equal(new[] { "ExecCommand LeftTab" }, Logged(delegate { Ui.Xdotool("mousedown 3"); Ui.Xdotool("click 5"); Ui.Xdotool("mouseup 3"); }));
 			Assert.Empty(Logged(() => Ui.Xdotool("click 4")));
 		});
 	}
@@ -214,6 +214,24 @@ public class MouseGestureTests : PluginTest
 	public void AltAndTheWheelOverThePageZoomWithoutAClickFirst()
 	{
 		StartWithSettings();
-		Ui.Run(() => Assert.Equal(new[] { "Zoom out" }, Logged(delegate { Ui.Xdotool("keydown alt"); Ui.Xdotool("click 4"); Ui.Xdotool("keyup alt"); })));
+		Ui.Run(() => Assert.Equal(new[] { "Zoom in" }, Logged(delegate { Ui.Xdotool("keydown alt"); Ui.Xdotool("click 4"); Ui.Xdotool("keyup alt"); })));
+	}
+
+	[Fact]
+	public void TheButtonActionsOpenTheirMenuWhenTheMenuFileCannotBeRead()
+	{
+		Start(Ui.Page("a.html", "<p>first</p>"));
+		File.WriteAllText(Config("menu.xml"), "<menu");
+		Ui.Run(delegate
+		{
+			Setting(delegate(Form settings)
+			{
+				Ui.Get<TabControl>(settings, "tabMouseGesture").SelectedTab = Ui.Get<TabPage>(settings, "tpMouseAction");
+				Ui.Get<Button>(settings, "btnXButton1").PerformClick();
+				Ui.Xdotool("key Escape");
+				Ui.Get<Button>(settings, "btnCancel").PerformClick();
+			});
+			Assert.Contains(Ui.Messages, m => m.StartsWith("警告: メニュー定義ファイルがブチ壊れてます"));
+		});
 	}
 }

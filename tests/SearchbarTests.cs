@@ -214,6 +214,7 @@ public class SearchbarTests : PluginTest
 			Host.Close();
 		});
 		File.WriteAllText(Config("search.xml"), "<Search><Engine Caption='One'>");
+		File.WriteAllText(Config("Searchbar.ini"), "[Setting]\nDirectSearch=1\n");
 		Restart();
 		Ui.Run(delegate
 		{

@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using up2date;
 using updateserver;
@@ -209,6 +213,59 @@ public class Up2dateTests : IDisposable
 				process.Kill();
 			}
 		}
+	}
+
+	/// <summary>Answers the next request on the server's address with the start of a body, then breaks the connection off.</summary>
+	private static void BreakOffTheNextDownload()
+	{
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 18080);
+		listener.Start();
+		new Thread(delegate()
+		{
+			using (Socket socket = listener.AcceptSocket())
+			{
+				socket.Receive(new byte[4096]);
+				socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n" + new string('x', 5000)));
+				Thread.Sleep(500);
+				socket.LingerState = new LingerOption(true, 0);
+			}
+			listener.Stop();
+		}) { IsBackground = true }.Start();
+	}
+
+	[Fact]
+	public void ADownloadThatFailsOrBreaksOffIsReportedOnTheFormAndLeavesNoPartFile()
+	{
+		Serve("readme.txt", "new");
+		File.WriteAllText(Path.Combine(Folder, "readme.txt"), "old");
+		Control.CheckForIllegalCrossThreadCalls = true;
+		try
+		{
+			Ui.Run(delegate
+			{
+				MainForm form = Check();
+				server.Stop();
+				Get<Button>(form, "btnNext").PerformClick();
+				Ui.Pump(() => Ui.Messages.Any());
+				Assert.StartsWith("ネットワーク接続エラー: ファイルの更新に失敗しました。", Ui.Messages.Single());
+				Assert.Equal("ファイルの更新に失敗しました", Get<Label>(form, "lblCaption").Text);
+
+				// Cancel goes back to the list, and the next download breaks off halfway.
+				Get<Button>(form, "btnCancel").PerformClick();
+				BreakOffTheNextDownload();
+				Get<Button>(form, "btnNext").PerformClick();
+				Ui.Pump(() => 2 == Ui.Messages.Count);
+				Assert.Equal("ファイルの更新に失敗しました", Get<Label>(form, "lblCaption").Text);
+				Assert.True(Get<Button>(form, "btnCancel").Enabled);
+				form.Close();
+			});
+		}
+		finally
+		{
+			Control.CheckForIllegalCrossThreadCalls = false;
+		}
+		Assert.False(File.Exists(Path.Combine(Folder, "up2date/readme.txt.zip")));
+		Assert.Equal("old", File.ReadAllText(Path.Combine(Folder, "readme.txt")));
 	}
 
 	[Fact]

@@ -253,7 +253,11 @@ namespace fubPlugin
         // no visible name.
         btnWebSearch.Text     = "\0";   // 名無しだと縮むので空文字にはしない。
         engineIndex           = 0;      // ダイレクトサーチの時は全て「0」で実行。
-        cmdbarMenu.Items[engineIndex].Checked = true;
+        // search.xml could not be read, so there is no engine to check.
+        if (0 < cmdbarMenu.Items.Count)
+        {
+          cmdbarMenu.Items[engineIndex].Checked = true;
+        }
       }
       else
       {
@@ -799,7 +803,8 @@ namespace fubPlugin
         return base.ProcessDialogKey(keyData);
       }
 
-      this.ButtonsEnable = true;
+      // A keyword that cannot be split leaves the buttons off, as UpdateButtons does.
+      this.ButtonsEnable = (null != base.SplitKeyword(keyword));
       // Only the key code is compared, so Enter is caught with any modifiers. The Ctrl and Shift
       // bits are tested separately on keyData.
       Keys key = keyData & Keys.KeyCode;	// 修飾キーをとりのぞく
@@ -903,7 +908,7 @@ namespace fubPlugin
     {
       // This centres the box vertically using integer division. For example, a panel height of 22
       // with a box height of 20 gives Top = 1.
-      this.cmbKeyword.Top = (int)Math.Ceiling((decimal)((pnlKeyword.ClientSize.Height - cmbKeyword.Height)/2));
+      this.cmbKeyword.Top = (int)Math.Ceiling((decimal)(pnlKeyword.ClientSize.Height - cmbKeyword.Height)/2);
       this.cmbKeyword.Width = pnlKeyword.ClientSize.Width;
     }
 

@@ -647,6 +647,8 @@ namespace up2date
 						IntPtr ptrCopyData = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(cds));
 						System.Runtime.InteropServices.Marshal.StructureToPtr(cds, ptrCopyData, false);
 						SendMessage(hWnd, WM_COPYDATA, hWnd, ptrCopyData);
+						System.Runtime.InteropServices.Marshal.DestroyStructure(ptrCopyData, typeof(COPYDATASTRUCT));
+						System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrCopyData);
 					}
 
 					//終了を待つ
@@ -892,10 +894,12 @@ namespace up2date
 			}
 			catch (Exception ex)
 			{
-				this.btnBack.Enabled = this.btnCancel.Enabled = true;
-				this.lblCaption.Text = "ファイルの更新に失敗しました";
-				this.progress.Visible = false;
-				MessageBox.Show(this, "ファイルの更新に失敗しました。\r\n" + ex.Message, "ネットワーク接続エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				if (null != response)
+				{
+					response.Close();
+				}
+				// This runs on a pool thread, so the failure is shown on the form's thread.
+				this.Invoke(new ThreadProgressDelegate(ThreadProgress), new Object[] { ex.Message, false, false, null });
 			}
 		}
 
@@ -909,18 +913,29 @@ namespace up2date
 			Stream stream = state[0] as Stream;
 			string destFile = state[1] as String;
 
-			int bytesRead = stream.EndRead(ar);
-			if (bytesRead > 0)
+			try
 			{
-				responseStream.Write(buffer, 0, bytesRead);
-				stream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ReadCallback), state);
+				int bytesRead = stream.EndRead(ar);
+				if (bytesRead > 0)
+				{
+					responseStream.Write(buffer, 0, bytesRead);
+					stream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ReadCallback), state);
+				}
+				else
+				{
+					stream.Close();
+					responseStream.Close();
+
+					this.Invoke(new ThreadProgressDelegate(ThreadProgress), new Object[] { null, true, true, destFile });
+				}
 			}
-			else
+			catch (Exception ex)
 			{
+				// The connection broke off: the partial file goes, and the failure is shown on the form's thread.
 				stream.Close();
 				responseStream.Close();
-
-				this.Invoke(new ThreadProgressDelegate(ThreadProgress), new Object[] { null, true, true, destFile });
+				File.Delete(destFile);
+				this.Invoke(new ThreadProgressDelegate(ThreadProgress), new Object[] { ex.Message, false, false, destFile });
 			}
 		}
 
@@ -932,6 +947,13 @@ namespace up2date
 		/// <param name="next"></param>
 		private void ThreadProgress(string message, bool progressUp, bool next, string zipPath)
 		{
+			if (null != message)
+			{
+				this.btnBack.Enabled = this.btnCancel.Enabled = true;
+				this.lblCaption.Text = "ファイルの更新に失敗しました";
+				this.progress.Visible = false;
+				MessageBox.Show(this, "ファイルの更新に失敗しました。\r\n" + message, "ネットワーク接続エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
 			if (progressUp)
 			{
 				progress.PerformStep();

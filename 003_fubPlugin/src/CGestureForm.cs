@@ -278,7 +278,9 @@ namespace fubPlugin {
 		}
 
 		private void btnMouseGesture_Click(object sender, System.EventArgs e) {
-			cmnCommand.MenuItems[0].Visible=false;	//最初の要素を非表示にする
+			if(0<cmnCommand.MenuItems.Count) {	// メニュー定義ファイルが読めなければ空
+				cmnCommand.MenuItems[0].Visible=false;	//最初の要素を非表示にする
+			}
 			cmnCommand.Show(btnMouseGesture,new System.Drawing.Point(0,btnMouseGesture.Height));
 		}
 

@@ -713,28 +713,32 @@ namespace fubPlugin
         private void btnXButton1_Click(object sender, System.EventArgs e)
         {
             m_ClickedButton = 0;
-            cmnCommand.MenuItems[0].Visible = true;
+            if (0 < cmnCommand.MenuItems.Count)     // メニュー定義ファイルが読めなければ空。
+                cmnCommand.MenuItems[0].Visible = true;
             cmnCommand.Show(btnXButton1, new System.Drawing.Point(0, btnXButton1.Height));
         }
 
         private void btnXButton2_Click(object sender, System.EventArgs e)
         {
             m_ClickedButton = 1;
-            cmnCommand.MenuItems[0].Visible = true;
+            if (0 < cmnCommand.MenuItems.Count)     // メニュー定義ファイルが読めなければ空。
+                cmnCommand.MenuItems[0].Visible = true;
             cmnCommand.Show(btnXButton2, new System.Drawing.Point(0, btnXButton2.Height));
         }
 
         private void btnLeftClickWithRightButton_Click(object sender, System.EventArgs e)
         {
             m_ClickedButton = 2;
-            cmnCommand.MenuItems[0].Visible = true;
+            if (0 < cmnCommand.MenuItems.Count)     // メニュー定義ファイルが読めなければ空。
+                cmnCommand.MenuItems[0].Visible = true;
             cmnCommand.Show(btnLeftClickWithRightButton, new System.Drawing.Point(0, btnLeftClickWithRightButton.Height));
         }
 
         private void btnRightClickWithLeftButton_Click(object sender, System.EventArgs e)
         {
             m_ClickedButton = 3;
-            cmnCommand.MenuItems[0].Visible = true;
+            if (0 < cmnCommand.MenuItems.Count)     // メニュー定義ファイルが読めなければ空。
+                cmnCommand.MenuItems[0].Visible = true;
             cmnCommand.Show(btnRightClickWithLeftButton, new System.Drawing.Point(0, btnRightClickWithLeftButton.Height));
         }
 

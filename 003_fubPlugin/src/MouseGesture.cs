@@ -208,7 +208,7 @@ namespace fubPlugin
 					try
 					{
 						// The file is rewritten in full on every OK. Attribute values are escaped,
-						// and write errors are ignored, leaving whatever was written so far.
+						// and a write error is reported, leaving whatever was written so far.
 						using (StreamWriter SW = new StreamWriter(GetConfigPath() + "\\MouseGesture.xml"))
 						{
 							SW.Write("<MouseGestureSetting>\r\n");
@@ -242,8 +242,9 @@ namespace fubPlugin
 							SW.Close();
 						}
 					}
-					catch
+					catch (Exception ex)
 					{
+						MessageBox.Show(owner, "設定ファイルの保存に失敗しました。\r\n\r\n" + ex.Message, PluginName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					}
 				}
 			}
@@ -428,10 +429,10 @@ namespace fubPlugin
 				// combination off and the wheel message passes through.
 				if ((Control.MouseButtons & MouseButtons.Right) == MouseButtons.Right && 0 != option.WheelWithRightButton)	// 右ボタン + Wheel
 				{
-					// Bit 27 of wParam is the sign bit of the wheel delta held in the high word,
-					// so any forward turn gives +1 and any backward turn -1 regardless of size;
-					// WHEEL_DELTA is not used for scaling.
-					if (((int)msg.WParam & 0x08000000) == 0x08000000)
+					// The high word of wParam is the signed wheel delta, so any forward turn
+					// gives +1 and any backward turn -1 regardless of size; WHEEL_DELTA is not
+					// used for scaling.
+					if (0 < (short)((int)msg.WParam >> 16))
 					{
 						nDelta = 1;
 					}
@@ -450,7 +451,7 @@ namespace fubPlugin
 				}
 				else if (0 > GetKeyState(VK_MENU) && 0 != option.WheelWithAltKey)								// Alt + Wheel
 				{
-					if (((int)msg.WParam & 0x08000000) == 0x08000000)
+					if (0 < (short)((int)msg.WParam >> 16))
 					{
 						nDelta = 1;
 					}

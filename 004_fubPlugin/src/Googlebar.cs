@@ -409,9 +409,9 @@ namespace fubPlugin
 			}
 			else
 			{
-				// This enables highlight but does not rebuild the keyword buttons; that happens in
-				// UpdateButtons on text change.
-				ButtonsEnable = true;
+				// This enables highlight when the keyword can be split, as UpdateButtons does, but
+				// does not rebuild the keyword buttons; that happens in UpdateButtons on text change.
+				ButtonsEnable = (null != SplitKeyword(keyword));
 
 				Keys keyCode = keyData & Keys.KeyCode;
 				if(Keys.Return == keyCode)
@@ -486,7 +486,7 @@ namespace fubPlugin
 		private void pnlKeyword_Resize(object sender, System.EventArgs e)
 		{
 			// 大きさが変わると上下中央に表示されないようなので再配置
-			this.cmbKeyword.Top = (int)(System.Math.Ceiling((decimal)((this.pnlKeyword.ClientSize.Height - this.cmbKeyword.Height) / 2)));
+			this.cmbKeyword.Top = (int)(System.Math.Ceiling((decimal)(this.pnlKeyword.ClientSize.Height - this.cmbKeyword.Height) / 2));
 			// The box follows the panel width set by the splitter, and that width is saved on
 			// close.
 			this.cmbKeyword.Width = this.pnlKeyword.ClientSize.Width;

@@ -384,6 +384,8 @@ namespace fubPlugin {
           endIndex = tabCount-1;
           // "From the next tab" on the last tab has no tabs to search.
           if(startIndex > endIndex){
+            // The rows and highlights of an earlier grep go, as they do before any other grep.
+            ClearGrep();
             lblGrep.Text = "該当無し";
             return true;
           }
