@@ -906,8 +906,8 @@ namespace fubPlugin
 
     private void pnlKeyword_Resize(object sender, System.EventArgs e)
     {
-      // This centres the box vertically using integer division. For example, a panel height of 22
-      // with a box height of 20 gives Top = 1.
+      // This centres the box vertically, rounding up. For example, a panel height of 23 with a box
+      // height of 20 gives Top = 2.
       this.cmbKeyword.Top = (int)Math.Ceiling((decimal)(pnlKeyword.ClientSize.Height - cmbKeyword.Height)/2);
       this.cmbKeyword.Width = pnlKeyword.ClientSize.Width;
     }

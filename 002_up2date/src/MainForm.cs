@@ -931,7 +931,8 @@ namespace up2date
 			}
 			catch (Exception ex)
 			{
-				// The connection broke off: the partial file goes, and the failure is shown on the form's thread.
+				// The download failed, for example the connection broke off: the partial file goes, and
+				// the failure is shown on the form's thread.
 				stream.Close();
 				responseStream.Close();
 				File.Delete(destFile);
