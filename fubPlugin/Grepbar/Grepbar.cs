@@ -439,7 +439,7 @@ namespace fubPlugin {
 
     #region Grep	
     private int Grep(string keyword, int tabIndex, int cnt) {
-      fubhtml.IHTMLDocument2 doc = GetTabDocument(tabIndex) as fubhtml.IHTMLDocument2;
+      mshtml.IHTMLDocument2 doc = GetTabDocument(tabIndex) as mshtml.IHTMLDocument2;
       if(doc==null)return cnt;
 
       string tabID = GetTabID(tabIndex);
@@ -469,7 +469,7 @@ namespace fubPlugin {
     /// each frame; frameInfo grows as space-separated frame indices, so FrameSearch can walk the
     /// same path back.
     /// </summary>
-    private void GrepFrame(fubhtml.IHTMLDocument2 doc, ref int cnt, string key, string wordColor, string frameInfo, int tabIndex, string tabID) {
+    private void GrepFrame(mshtml.IHTMLDocument2 doc, ref int cnt, string key, string wordColor, string frameInfo, int tabIndex, string tabID) {
       if(doc==null) return;
 
       /* ie6 bug fix */
@@ -484,9 +484,9 @@ namespace fubPlugin {
         // style sheets that cannot be read are ignored.
         for(i=0 ; i<doc.styleSheets.length ; ++i){
           object index = i;
-          fubhtml.IHTMLStyleSheet sheet = doc.styleSheets.item(ref index) as fubhtml.IHTMLStyleSheet;
+          mshtml.IHTMLStyleSheet sheet = doc.styleSheets.item(ref index) as mshtml.IHTMLStyleSheet;
           for(int j=0 ; j<sheet.rules.length ; ++j) {
-            fubhtml.IHTMLStyleSheetRule rule = sheet.rules.item(j);
+            mshtml.IHTMLStyleSheetRule rule = sheet.rules.item(j);
             if(rule.selectorText != null && rule.selectorText.ToLower().EndsWith("first-letter"))
               rule.style.cssText = null;
           }
@@ -498,9 +498,9 @@ namespace fubPlugin {
       #endregion
 
       /* text search */
-      fubhtml.IHTMLBodyElement bodyElement = doc.body as fubhtml.IHTMLBodyElement;
+      mshtml.IHTMLBodyElement bodyElement = doc.body as mshtml.IHTMLBodyElement;
       if(null != bodyElement) {
-        fubhtml.IHTMLTxtRange textRange = bodyElement.createTextRange();
+        mshtml.IHTMLTxtRange textRange = bodyElement.createTextRange();
         if(null != textRange) {
           int searchIndex = 0;
 
@@ -579,7 +579,7 @@ namespace fubPlugin {
       for(i=0 ; ; ++i) {
         // Frames are taken by index until the first null; a search in a nested frame comes back
         // here, so a whole frame tree is covered.
-        fubhtml.IHTMLDocument2 frameDoc = GetFrameDocument(doc, i) as fubhtml.IHTMLDocument2;
+        mshtml.IHTMLDocument2 frameDoc = GetFrameDocument(doc, i) as mshtml.IHTMLDocument2;
         if(null == frameDoc)
           return;
         GrepFrame(frameDoc, ref cnt, key, wordColor, frameInfo + i.ToString() + " ", tabIndex, tabID); 
@@ -592,24 +592,24 @@ namespace fubPlugin {
     private void FrameSearch(string frameInfo, string no) {
       try {
         /* frame search */
-        fubhtml.IHTMLDocument2 doc;
-        doc = GetTabDocument() as fubhtml.IHTMLDocument2;
+        mshtml.IHTMLDocument2 doc;
+        doc = GetTabDocument() as mshtml.IHTMLDocument2;
         if(null != frameInfo && "" != frameInfo){
           // frameInfo is the space-separated index path built in GrepFrame, followed from the
           // tab's document down to the frame that holds the hit.
           string[] list = frameInfo.Trim().Split(' ');
           foreach(string str in list){
             int index = System.Convert.ToInt32(str);
-            doc = GetFrameDocument(doc, index) as fubhtml.IHTMLDocument2;
+            doc = GetFrameDocument(doc, index) as mshtml.IHTMLDocument2;
           }
         }
 
         if(doc==null)return;
 
         /* select highlight */
-        fubhtml.IHTMLElement element = (fubhtml.IHTMLElement)doc.all.item("fubGrep" + no, 0 );
-        fubhtml.IHTMLBodyElement body = (fubhtml.IHTMLBodyElement)doc.body;
-        fubhtml.IHTMLTxtRange range = body.createTextRange();
+        mshtml.IHTMLElement element = (mshtml.IHTMLElement)doc.all.item("fubGrep" + no, 0 );
+        mshtml.IHTMLBodyElement body = (mshtml.IHTMLBodyElement)doc.body;
+        mshtml.IHTMLTxtRange range = body.createTextRange();
         range.moveToElementText(element);
         SelectRange(doc, range);
 
@@ -625,13 +625,13 @@ namespace fubPlugin {
     /// the body HTML once, and marks the body with "fub_fixed" so later searches skip the reset;
     /// non-standards pages are marked without the reset.
     /// </summary>
-    private void FixedHtmlBeforeFindText(fubhtml.IHTMLDocument2 doc) {
+    private void FixedHtmlBeforeFindText(mshtml.IHTMLDocument2 doc) {
       if(!IE6 || doc == null || doc.body == null) return;
 
       string isFixed = doc.body.getAttribute("fub_fixed", 0) as string;
       if(isFixed != "true"){
         try{
-          fubhtml.IHTMLDocument5 doc5 = doc as fubhtml.IHTMLDocument5;
+          mshtml.IHTMLDocument5 doc5 = doc as mshtml.IHTMLDocument5;
           if(doc5 == null || "CSS1Compat" != doc5.compatMode){
             doc.body.setAttribute("fub_fixed", "true", 0);
             return;

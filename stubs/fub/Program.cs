@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Windows.Forms;
-using fubhtml;
+using mshtml;
 using fubPlugin;
 using Microsoft.Win32;
 

@@ -1,4 +1,4 @@
-// Stand-in for the browser engine's document interfaces (fubhtml) and a plain document over a
+// Stand-in for the browser engine's document interfaces (mshtml) and a plain document over a
 // page's HTML that implements them: text, ranges that find and paste, elements by id, style sheets.
 using System;
 using System.Collections.Generic;
@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 
-namespace fubhtml
+namespace mshtml
 {
 	public interface IHTMLDocument2
 	{

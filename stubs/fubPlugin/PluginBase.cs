@@ -144,7 +144,7 @@ namespace fubPlugin
 		/// <summary>The document of frame index of doc; null past the last frame.</summary>
 		public object GetFrameDocument(object doc, int index)
 		{
-			fubhtml.HTMLDocument document = doc as fubhtml.HTMLDocument;
+			mshtml.HTMLDocument document = doc as mshtml.HTMLDocument;
 			return (document != null && 0 <= index && index < document.Frames.Count) ? document.Frames[index] : null;
 		}
 
