@@ -33,11 +33,11 @@ namespace up2date
 		private string lastDate = null; //最後に取得した更新情報
 		private HttpWebRequest _webReq = null;
 		private string ngenPath;
-		private FileStream responseStream;
+		private FileStream destStream;
 		private byte[] buffer;
 		private List<string> downloadFiles;
 		private bool cancelDownload = false;
-		private bool needComile = false;
+		private bool needCompile = false;
 		private bool checkChecked = false;
 		private bool vista = false;
 		private XmlNodeList _nodes = null;
@@ -171,7 +171,7 @@ namespace up2date
 			lblCaption.Text = "処理を選択してください";
 		}
 
-		private void Compile_Exited2(object sender, EventArgs e)
+		private void UpdateCompile_Exited(object sender, EventArgs e)
 		{
 			this.btnCancel.Enabled = true;
 			this.progress.Visible = false;
@@ -254,14 +254,11 @@ namespace up2date
 					doc.XmlResolver = null;
 					doc.Load(rssFilePath);
 
-					XmlNode node = null;
-					XmlNamespaceManager ns = null;
-
-					ns = new XmlNamespaceManager(doc.NameTable);
+					XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
 					ns.AddNamespace("rss", "http://purl.org/rss/1.0/");
 					ns.AddNamespace("rdf", "http://www.w3.org/1999/02/22-rdf-syntax-ns#");
 					ns.AddNamespace("dc", "http://purl.org/dc/elements/1.1/");
-					node = doc.SelectSingleNode("/rdf:RDF/rss:channel/dc:date", ns);
+					XmlNode node = doc.SelectSingleNode("/rdf:RDF/rss:channel/dc:date", ns);
 					if (null != node)
 					{
 						lastDate = node.InnerText;
@@ -393,8 +390,7 @@ namespace up2date
 
 				doc.Save(configPath + @"\up2date\rss.tmp");
 
-				XmlNamespaceManager ns = null;
-				ns = new XmlNamespaceManager(doc.NameTable);
+				XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
 				ns.AddNamespace("rss", "http://purl.org/rss/1.0/");
 				ns.AddNamespace("rdf", "http://www.w3.org/1999/02/22-rdf-syntax-ns#");
 				ns.AddNamespace("dc", "http://purl.org/dc/elements/1.1/");
@@ -594,7 +590,7 @@ namespace up2date
 				return;
 			}
 
-			this.btnNext.Enabled = Convert.ToBoolean(0 < lvUpdate.CheckedItems.Count);
+			this.btnNext.Enabled = 0 < lvUpdate.CheckedItems.Count;
 		}
 		#endregion
 
@@ -672,7 +668,7 @@ namespace up2date
 				}
 			}
 
-			cancelDownload = needComile = false;
+			cancelDownload = needCompile = false;
 
 			this.pnl2.Enabled = false;
 			this.btnBack.Enabled = btnNext.Enabled = false;
@@ -731,7 +727,7 @@ namespace up2date
 
 					if ("fub.exe.zip" == fileName || "fubPlugin.dll.zip" == fileName)
 					{
-						needComile = true;
+						needCompile = true;
 					}
 
 					//現在動作しているファイルのバックアップ
@@ -778,7 +774,7 @@ namespace up2date
 			}
 
 			//終了処理
-			if (chkCompile.Checked && needComile)
+			if (chkCompile.Checked && needCompile)
 			{
 				lblCaption.Text = "JITコンパイルを行っています…\r\n（処理には1分程度かかる場合があります）";
 				this.btnCancel.Enabled = false;
@@ -790,7 +786,7 @@ namespace up2date
 				proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 				proc.EnableRaisingEvents = true;
 				proc.SynchronizingObject = this;
-				proc.Exited += new EventHandler(Compile_Exited2);
+				proc.Exited += new EventHandler(UpdateCompile_Exited);
 				proc.Start();
 			}
 			else
@@ -835,9 +831,9 @@ namespace up2date
 					_webReq.Proxy = new WebProxy(proxy);
 				}
 
-				// The response is handled in ResponseCallback2; waiting for it here would block the
-				// UI thread that the runtime may post its completion to.
-				_webReq.BeginGetResponse(new AsyncCallback(ResponseCallback2), _webReq);
+				// The response is handled in ArchiveResponseCallback; waiting for it here would block
+				// the UI thread that the runtime may post its completion to.
+				_webReq.BeginGetResponse(new AsyncCallback(ArchiveResponseCallback), _webReq);
 
 				return true;
 			}
@@ -866,7 +862,7 @@ namespace up2date
 		/// HTTP レスポンスを取得し終えた時に実行されるコールバック メソッド
 		/// </summary>
 		/// <param name="ar"></param>
-		private void ResponseCallback2(IAsyncResult ar)
+		private void ArchiveResponseCallback(IAsyncResult ar)
 		{
 			HttpWebRequest request = ar.AsyncState as HttpWebRequest;
 			HttpWebResponse response = null;
@@ -887,7 +883,7 @@ namespace up2date
 				}
 				destFile += fileName;
 
-				this.responseStream = new FileStream(destFile, FileMode.Create, FileAccess.Write);
+				this.destStream = new FileStream(destFile, FileMode.Create, FileAccess.Write);
 				this.buffer = new byte[1024];
 
 				responseStream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ReadCallback), new Object[] { responseStream, destFile });
@@ -918,13 +914,13 @@ namespace up2date
 				int bytesRead = stream.EndRead(ar);
 				if (bytesRead > 0)
 				{
-					responseStream.Write(buffer, 0, bytesRead);
+					destStream.Write(buffer, 0, bytesRead);
 					stream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ReadCallback), state);
 				}
 				else
 				{
 					stream.Close();
-					responseStream.Close();
+					destStream.Close();
 
 					this.Invoke(new ThreadProgressDelegate(ThreadProgress), new Object[] { null, true, true, destFile });
 				}
@@ -934,7 +930,7 @@ namespace up2date
 				// The download failed, for example the connection broke off: the partial file goes, and
 				// the failure is shown on the form's thread.
 				stream.Close();
-				responseStream.Close();
+				destStream.Close();
 				File.Delete(destFile);
 				this.Invoke(new ThreadProgressDelegate(ThreadProgress), new Object[] { ex.Message, false, false, destFile });
 			}
