@@ -418,10 +418,10 @@ namespace fubPlugin
 				{
 					// CTRL+Enter searches within the page instead of the web, and adding Shift
 					// drops the highlight.
-					if(0x20000 == ((int)keyData & 0x20000))
+					if(Keys.Control == (keyData & Keys.Control))
 					{
 						// CTRLが押されたらページ内検索(SHIFTも押されていたらハイライトなし)
-						PageSearch(keyword, (0x10000 != ((int)keyData & 0x10000)));
+						PageSearch(keyword, (Keys.Shift != (keyData & Keys.Shift)));
 						return true;
 					}
 					else

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
-using fubPlugin;
 
 namespace fubPlugin
 {
@@ -15,6 +14,7 @@ namespace fubPlugin
   {
     #region 定数定義
     private const int MAX_KEYWORD_BUTTONS = 10;
+    private const int MAX_LOAD_RETRIES = 10;
     #endregion
 
     #region プライベートメンバ変数
@@ -338,7 +338,7 @@ namespace fubPlugin
       searchDoc = new XmlDocument();
 
       // 読込中にエラーが発生しないか調べるために繰り返す。
-      for (int i = 0; i < MAX_KEYWORD_BUTTONS; i++)
+      for (int i = 0; i < MAX_LOAD_RETRIES; i++)
       {
         try
         {
@@ -346,7 +346,7 @@ namespace fubPlugin
         }
         catch (System.IO.IOException iostex)
         {
-          if (9 <= i)
+          if (MAX_LOAD_RETRIES - 1 <= i)
           {
             // With searchDoc null, WebSearch returns at once, so a failed load disables searching
             // until the next successful reload.
@@ -542,10 +542,9 @@ namespace fubPlugin
 
       string searchWord;
       System.Collections.ArrayList urls = new System.Collections.ArrayList();
-      XmlNode searchItems = null;
 
       // 選択されたメニューの項目を選択。
-      searchItems = searchDoc.DocumentElement.ChildNodes[this.engineIndex];
+      XmlNode searchItems = searchDoc.DocumentElement.ChildNodes[this.engineIndex];
 
       // URLの配列に加えていく。
       if (0 < searchItems.ChildNodes.Count)
@@ -812,11 +811,11 @@ namespace fubPlugin
       {
         // Ctrl+Enter searches within the page. Ctrl+Shift+Enter only highlights. A plain Enter
         // runs the web search.
-        if (((int)keyData & (int)Keys.Control) == (int)Keys.Control)
+        if ((keyData & Keys.Control) == Keys.Control)
         {
           // Ctrlキーが押された状態ならページ内検索を実行。
           // Shiftキーが押された状態ならハイライトだけする。
-          bool isNextSearch = !((((int)keyData & (int)Keys.Shift) == (int)Keys.Shift));
+          bool isNextSearch = !((keyData & Keys.Shift) == Keys.Shift);
           this.PageSearch(keyword, isNextSearch);
           return true;
         }
