@@ -592,8 +592,7 @@ namespace fubPlugin {
     private void FrameSearch(string frameInfo, string no) {
       try {
         /* frame search */
-        mshtml.IHTMLDocument2 doc;
-        doc = GetTabDocument() as mshtml.IHTMLDocument2;
+        mshtml.IHTMLDocument2 doc = GetTabDocument() as mshtml.IHTMLDocument2;
         if(null != frameInfo && "" != frameInfo){
           // frameInfo is the space-separated index path built in GrepFrame, followed from the
           // tab's document down to the frame that holds the hit.

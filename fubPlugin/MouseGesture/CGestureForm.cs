@@ -12,18 +12,13 @@ namespace fubPlugin {
 		private System.Windows.Forms.TabPage tabPage1;
 		private System.Windows.Forms.TabPage tabPage2;
 		private System.Windows.Forms.Label lblGesture;
-		private System.ComponentModel.CancelEventHandler AddGestureEvent;
+		public event System.ComponentModel.CancelEventHandler AddGesture;
 		private System.Drawing.Point RightButtonDownPoint;
 		private System.Drawing.Point GesturePoint;
 		private bool isGesture;
 		public int MouseGestureSensitivity=30;
 		private string LastGestureCommand="";
 		internal System.Windows.Forms.ContextMenu cmnCommand;
-
-		public event System.ComponentModel.CancelEventHandler AddGesture{
-			add{ AddGestureEvent+=value; }
-			remove{ AddGestureEvent-=value; }
-		}
 
 		/// <summary> 
 		/// 必要なデザイナ変数です。
@@ -290,7 +285,7 @@ namespace fubPlugin {
 			// to reject a gesture already in use.
 			if("OK"!=btnOK.Text){//登録時　リネーム処理ではない
 				CancelEventArgs ce=new System.ComponentModel.CancelEventArgs();
-				AddGestureEvent(this,ce);
+				AddGesture(this,ce);
 				if(ce.Cancel) {
 					MessageBox.Show(this,"このジェスチャーは既に使用されています。", "追加できませんでした", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				}

@@ -606,18 +606,18 @@ namespace fubPlugin
 
 		private void	WheelWithRightButton(int	nDelta)
 		{
-			WheelWithXXX(option.WheelWithRightButton, nDelta);
+			ExecWheelAction(option.WheelWithRightButton, nDelta);
 		}
 		private void	WheelWithAltKey(int	nDelta)
 		{
-			WheelWithXXX(option.WheelWithAltKey, nDelta);
+			ExecWheelAction(option.WheelWithAltKey, nDelta);
 		}
 		/// <summary>
 		/// Setting values: 1 switches tabs, 2 moves through history, 3 zooms, 4 scrolls the page, 5
 		/// moves to the next or previous page. Any other value does nothing. A positive delta
 		/// selects the first variant of each pair.
 		/// </summary>
-		private void	WheelWithXXX(int setting, int	nDelta)
+		private void	ExecWheelAction(int setting, int	nDelta)
 		{
 			switch (setting)
 			{
@@ -689,7 +689,7 @@ namespace fubPlugin
 		public string	RightClickWithLeftButtonText = "";
 
 		/// <summary>
-		/// 0 means off; 1 to 5 select an action in WheelWithXXX.
+		/// 0 means off; 1 to 5 select an action in ExecWheelAction.
 		/// </summary>
 		public int		WheelWithRightButton;
 		public int		WheelWithAltKey;
